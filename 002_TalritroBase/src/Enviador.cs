@@ -320,7 +320,7 @@ public sealed class Enviador : IDisposable {
     private Gravacao? Proxima() {
         Gravacao? mais_antiiga = null;
         foreach(var candidata in gravador.Gravacoes) {
-            if(candidata.Envio != SituacaoDoEnvio.Pendente || candidata.DeOutroPortal(conta.Portal)) {
+            if(candidata.Envio != SituacaoDoEnvio.Aguardando || candidata.DeOutroPortal(conta.Portal)) {
                 continue;
             }
             if(mais_antiiga is null || candidata.Dados.Inicio < mais_antiiga.Dados.Inicio) {
@@ -367,7 +367,7 @@ public sealed class Enviador : IDisposable {
         RespostaDoEnvio resposta;
         try {
             resposta = await conta.ComAcesso(
-                acesso => servico.Enviar(pedido, audio, acesso)
+                acesso => servico.Enviar(pedido, audio, acesso, CancellationToken.None)
             ).ConfigureAwait(false);
         } catch(FalhaDeConta) {
             // A gravação volta para a fila e a fila descansa um tempo crescente, para não

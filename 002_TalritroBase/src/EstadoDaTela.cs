@@ -88,11 +88,11 @@ public sealed class EstadoDaTela
                     ? "Outro Portal"
                     : TextoDaSituacao(gravacao.Envio),
                 motivo: motivo,
-                aviso: aviso,
-                foraDoPortal: gravacao.Envio == SituacaoDoEnvio.ForaDoPortal,
-                podeEnviarDeNovo: gravacao.PodeTentarDeNovo,
-                linkNoPortal: doOutro ? null : gravacao.NoPortal(conta.Portal),
-                projetoMuda: gravacao.ProjetoMuda && !doOutro && opcoesDeProjeto > 1,
+                observacao: aviso,
+                podeEnviarDeNovo: gravacao.Envio == SituacaoDoEnvio.ForaDoPortal,
+                podeTentarDeNovo: gravacao.PodeTentarDeNovo,
+                noPortal: doOutro ? null : gravacao.NoPortal(conta.Portal),
+                podeMudarProjeto: gravacao.ProjetoMuda && !doOutro && opcoesDeProjeto > 1,
                 projeto: gravacao.Dados.Projeto,
                 tocando: tocando == gravacao.Id));
         }

@@ -146,7 +146,7 @@ public sealed class Gravador
             var quantas = 0;
             foreach (var gravacao in Gravacoes)
             {
-                if (gravacao.Envio != SituacaoDoEnvio.NaoEnviada)
+                if (gravacao.Envio != SituacaoDoEnvio.Aguardando)
                     continue;
                 if (gravacao.DeOutroPortal(Portal))
                     continue;

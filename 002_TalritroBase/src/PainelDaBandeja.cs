@@ -26,9 +26,9 @@ public static class PainelDaBandeja
         if (estado.Situacao != SituacaoDaTela.Conectada)
         {
             itens.Add(new ItemDoPainel(TipoDoItemDoPainel.Situacao, "Entre para gravar", Tom: TomDaSituacao.Parado));
-            // The failure text appears only in the Semconta situation and only when Falha is set;
+            // The failure text appears only in the Desconectada situation and only when Falha is set;
             // other unconnected situations hide it.
-            if (estado.Situacao == SituacaoDaTela.Semconta && estado.Falha is not null)
+            if (estado.Situacao == SituacaoDaTela.Desconectada && estado.Falha is not null)
             {
                 itens.Add(new ItemDoPainel(TipoDoItemDoPainel.Aviso, estado.Falha));
             }

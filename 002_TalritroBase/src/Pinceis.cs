@@ -75,7 +75,7 @@ public static class Pinceis
     }
 
     /// <summary>A marca vive dentro do pacote, embutida como recurso.</summary>
-    private static JsonDocument Abrir()
+    internal static JsonDocument Abrir()
     {
         const string recurso = "Talritro.Base.tokens.json";
         // The name must match the embedded resource exactly; null means it was not embedded.
