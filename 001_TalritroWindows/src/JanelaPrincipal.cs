@@ -116,9 +116,9 @@ internal sealed partial class JanelaPrincipal : Window
     {
         var nucleo = controlador.Nucleo;
         var estado = controlador.Estado();
-        // When the situation is Inicial the sectioned view shows and the sign-in screen hides; any
+        // When the situation is Conectada the sectioned view shows and the sign-in screen hides; any
         // other situation shows the sign-in screen and drops any open confirmation.
-        var naEntrada = estado.Situacao == SituacaoDaTela.Inicial;
+        var naEntrada = estado.Situacao == SituacaoDaTela.Conectada;
 
         Entrada.Visibility = Visivel(!naEntrada);
         Janela.Visibility = Visivel(naEntrada);
@@ -128,14 +128,14 @@ internal sealed partial class JanelaPrincipal : Window
         EntradaTitulo.Text = titulo;
         EntradaTexto.Text = texto;
         EntradaBotao.Content = acao;
-        // The entry button takes the secondary style only while AguardandoConfirmacao; every other
+        // The entry button takes the secondary style only while Entrando; every other
         // situation gets the primary one.
         EntradaBotao.SetResourceReference(StyleProperty,
-            estado.Situacao == SituacaoDaTela.AguardandoConfirmacao
+            estado.Situacao == SituacaoDaTela.Entrando
                 ? "BotaoSecundarioInteiro" : "BotaoInteiro");
-        // The warning on the sign-in screen appears only when the situation is Recolhido and there
+        // The warning on the sign-in screen appears only when the situation is Desconectada and there
         // is a failure.
-        var avisoDaEntrada = estado.Situacao == SituacaoDaTela.Recolhido && estado.Falha != null;
+        var avisoDaEntrada = estado.Situacao == SituacaoDaTela.Desconectada && estado.Falha != null;
         EntradaAviso.Visibility = Visivel(avisoDaEntrada);
         EntradaAvisoTexto.Text = avisoDaEntrada ? estado.Falha! : string.Empty;
 
@@ -159,8 +159,8 @@ internal sealed partial class JanelaPrincipal : Window
         // Any tone not listed, including the default value, gets SucessoVivo.
         Bolinha.SetResourceReference(Shape.FillProperty, estado.Tom switch
         {
-            TomDaSituacao.Falha => "ErroVivo",
-            TomDaSituacao.Aguardando => "Acento",
+            TomDaSituacao.Gravando => "ErroVivo",
+            TomDaSituacao.Parado => "Acento",
             TomDaSituacao.Enviando => "Suave",
             _ => "SucessoVivo"
         });
@@ -433,9 +433,9 @@ internal sealed partial class JanelaPrincipal : Window
 
     void AoAcaoDaConta(object sender, RoutedEventArgs e)
     {
-        // When Online, signing out asks first and offers keeping or deleting the local recordings;
+        // When Conectada, signing out asks first and offers keeping or deleting the local recordings;
         // in any other state the button acts like the sign-in button.
-        if (controlador.Nucleo.Conta.Estado == EstadoDaConta.Online)
+        if (controlador.Nucleo.Conta.Estado == EstadoDaConta.Conectada)
         {
             Confirmar("Sair do Agents Hub?",
                 "As suas gravações neste computador ficam trancadas até você entrar de novo, e as que aguardam envio vão ao Portal quando você voltar. Apagar não tem como desfazer; o que já está no Portal continua lá.",
