@@ -19,6 +19,8 @@ internal sealed class Controlador
 {
     readonly Dispatcher despachante;
     readonly Reprodutor reprodutor = new();
+    /// <summary>Set once the app starts closing, so that nothing installs or closes twice.</summary>
+    bool fechando;
 
     internal Controlador(Nucleo nucleo, Vigia vigia, Abertura abertura, Dispatcher despachante)
     {
@@ -72,7 +74,7 @@ internal sealed class Controlador
     /// <summary>Pede o redesenho, no fio da tela; antes, instala a atualização que esperava.</summary>
     internal void Mudou() => despachante.BeginInvoke(() =>
     {
-        if (Nucleo.Atualizacao?.InstalarJa(Nucleo.Gravador.Gravando) == true)
+        if (!fechando && Nucleo.Atualizacao?.InstalarJa(Nucleo.Gravador.Gravando) == true)
             InstalarAgora();
         AoRedesenhar?.Invoke();
     });
@@ -202,6 +204,9 @@ internal sealed class Controlador
     /// </summary>
     internal async void Fechar()
     {
+        if (fechando)
+            return;
+        fechando = true;
         reprodutor.Parar();
         Nucleo.Gravador.Parar();
         Nucleo.Conta.Cancelar();
