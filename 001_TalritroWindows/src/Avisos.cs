@@ -70,18 +70,8 @@ internal sealed class Avisos(Dispatcher despachante) : IAvisosDeReuniao
             corpo.SetResourceReference(FrameworkElement.StyleProperty, "Subtitulo");
             conteudo.Children.Add(corpo);
         }
-        var janela = new Window
-        {
-            WindowStyle = WindowStyle.None,
-            ResizeMode = ResizeMode.NoResize,
-            AllowsTransparency = true,
-            Background = null,
-            Topmost = true,
-            ShowInTaskbar = false,
-            ShowActivated = false,
-            Width = Largura,
-            SizeToContent = SizeToContent.Height,
-        };
+        var janela = Bandeja.Flutuante(Largura, new Border { Padding = new Thickness(16, 12, 16, 12), Child = conteudo });
+        janela.ShowActivated = false;
         foreach (var (rotulo, acao) in botoes)
         {
             var botao = new Button { Content = rotulo, Margin = new Thickness(0, 8, 0, 0) };
@@ -94,9 +84,6 @@ internal sealed class Avisos(Dispatcher despachante) : IAvisosDeReuniao
             };
             conteudo.Children.Add(botao);
         }
-        var cartao = new Border { Padding = new Thickness(16, 12, 16, 12), Child = conteudo };
-        cartao.SetResourceReference(FrameworkElement.StyleProperty, "Cartao");
-        janela.Content = cartao;
         janela.Closed += (_, _) =>
         {
             pilha.Remove(janela);

@@ -27,20 +27,7 @@ internal sealed class Bandeja : IDisposable
     internal Bandeja(Controlador controlador)
     {
         this.controlador = controlador;
-        painel = new Window
-        {
-            WindowStyle = WindowStyle.None,
-            ResizeMode = ResizeMode.NoResize,
-            AllowsTransparency = true,
-            Background = null,
-            Topmost = true,
-            ShowInTaskbar = false,
-            Width = Largura,
-            SizeToContent = SizeToContent.Height,
-        };
-        var cartao = new Border { Padding = new Thickness(12), Child = itens };
-        cartao.SetResourceReference(FrameworkElement.StyleProperty, "Cartao");
-        painel.Content = cartao;
+        painel = Flutuante(Largura, new Border { Padding = new Thickness(12), Child = itens });
         painel.Deactivated += (_, _) => painel.Hide();
         icone = new NotifyIcon { Icon = Marca.IconeDaBandeja(), Text = TextosDaJanela.Produto, Visible = true };
         icone.MouseClick += (_, _) => Abrir();
@@ -161,6 +148,24 @@ internal sealed class Bandeja : IDisposable
     {
         painel.Hide();
         controlador.Executar(acao);
+    }
+
+    /// <summary>Uma janela sem borda, por cima das outras, com um cartão; a do painel e a de cada aviso.</summary>
+    internal static Window Flutuante(double largura, Border cartao)
+    {
+        cartao.SetResourceReference(FrameworkElement.StyleProperty, "Cartao");
+        return new Window
+        {
+            WindowStyle = WindowStyle.None,
+            ResizeMode = ResizeMode.NoResize,
+            AllowsTransparency = true,
+            Background = null,
+            Topmost = true,
+            ShowInTaskbar = false,
+            Width = largura,
+            SizeToContent = SizeToContent.Height,
+            Content = cartao,
+        };
     }
 
     public void Dispose()

@@ -98,6 +98,8 @@ public class NucleoTestes
         Assert.Throws<FalhaDeGravacao>(() => nucleo.Gravador.Abrir(gravacao));
 
         await PortalNoTeste.Entrar(nucleo);
+        await nucleo.Enviador.Terminar();
+        // O app aberto de novo retoma a sessão guardada.
         using var depois = portal.Nucleo(captura);
 
         Assert.Equal(gravacao.Id, Assert.Single(depois.Gravador.Gravacoes).Id);
