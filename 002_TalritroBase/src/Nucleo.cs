@@ -93,13 +93,13 @@ public sealed class Nucleo : IDisposable
     public string? EnvioParado =>
         TextosDaAtualizacao.EnvioParado(versao, Conta.Configuracao?.VersaoMinima, Atualizacao is not null);
 
-    /// <summary>Começa: retoma a sessão e, depois dela, os envios e a conferência no Portal.</summary>
+    /// <summary>Começa: retoma a sessão e, depois dela, os envios, a conferência no Portal e os projetos.</summary>
     public async Task Iniciar()
     {
         await Conta.Retomar().ConfigureAwait(false);
-        Gravador.Recarregar();
         Enviador.Verificar();
         await Enviador.Conferir().ConfigureAwait(false);
+        await Projetos.Atualizar().ConfigureAwait(false);
     }
 
     public void Dispose()
@@ -124,7 +124,7 @@ public sealed class Nucleo : IDisposable
     /// </summary>
     private Cofre AbrirCofre()
     {
-        var usuario = Conta?.Usuario ?? throw new FalhaDeGravacao("Entre para abrir as gravações.");
+        var usuario = Conta.Usuario ?? throw new FalhaDeGravacao("Entre para abrir as gravações.");
         lock (trava)
         {
             if (mestra is null)

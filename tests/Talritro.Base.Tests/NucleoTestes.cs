@@ -2,6 +2,7 @@
  * The jobs as the program joins them: the core built over the stand-in Portal, signed in through
  * the browser, recording with the test's capture, uploading, checking, and the meeting watch.
  */
+using System.Net;
 using Talritro.Base;
 
 namespace Talritro.Base.Tests;
@@ -65,8 +66,42 @@ public class NucleoTestes
         Assert.Equal(["EnvioConcluido: Gravação enviada: " + Gravacao.Titulo(gravacao.Dados.Inicio) + " chegou ao Agents Hub."], avisos);
     }
 
+    sealed class AssinaturaAceita : IConferenciaDaAssinatura
+    {
+        public bool Valida(string caminho) => true;
+    }
+
     [Fact]
-    public async Task DescartarNaoDeixaNada()
+    public async Task NoPortalDeProducaoUmaAtualizacaoObrigatoriaProntaBloqueiaAGravacao()
+    {
+        var portal = AtualizacaoAutomatica.PortalDeProducao;
+        var sha = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData("MSI!"u8));
+        var rede = new Manipulador((pedido, _) => pedido.RequestUri!.AbsolutePath switch
+        {
+            "/api/auth/aplicativo/token" => (HttpStatusCode.OK, Jwt.Sessao("pessoa-7")),
+            "/api/atualizacao" => (HttpStatusCode.OK, "{\"app\":\"talritro\",\"sistema\":\"windows\",\"ativo\":true,\"versao\":\"2.0.0\"," +
+                "\"url\":\"" + portal + "v/Talritro.msi\",\"sha256\":\"" + sha + "\",\"tamanho\":4,\"versaoMinima\":\"2.0.0\"}"),
+            "/v/Talritro.msi" => (HttpStatusCode.OK, "MSI!"),
+            _ => (HttpStatusCode.NotFound, "{}"),
+        });
+        var pasta = Pasta.Nova();
+        new Preferencias(Path.Combine(pasta, "preferencias.json")) { Nome = "Ana Souza", Portal = portal.AbsoluteUri, Usuario = "pessoa-7" };
+        var sessao = new CofreNaMemoria { Valor = "r0" };
+        using var nucleo = new Nucleo(portal, pasta, "1.0.0", "PC", new CapturaFalsa(),
+            nome => nome == NomesDoCofre.Sessao ? sessao : new CofreNaMemoria(), new AssinaturaAceita(), _ => { }, new HttpClient(rede));
+
+        await nucleo.Iniciar();
+        await nucleo.Atualizacao!.Procurar();
+        nucleo.Gravador.Gravar();
+
+        Assert.True(nucleo.Conta.Conectada);
+        Assert.Equal((EstadoDaAtualizacao.Pronta, true), (nucleo.Atualizacao.Estado, nucleo.Atualizacao.BloqueiaGravacao));
+        Assert.False(nucleo.Gravador.Gravando);
+        Assert.Null(nucleo.EnvioParado);
+    }
+
+    [Fact]
+    public async Task DescartarOuApagarNaoDeixaNada()
     {
         await using var portal = await PortalNoTeste.Iniciar();
         var captura = new CapturaFalsa();
@@ -78,6 +113,9 @@ public class NucleoTestes
         nucleo.Gravador.Gravar();
         captura.Quadro(new byte[300]);
         nucleo.Gravador.Descartar();
+        Assert.Empty(Directory.GetFiles(nucleo.Guarda.Pasta));
+        var gravacao = Gravar(nucleo, captura);
+        nucleo.Gravador.Apagar(gravacao.Id);
 
         Assert.Empty(nucleo.Gravador.Gravacoes);
         Assert.Empty(Directory.GetFiles(nucleo.Guarda.Pasta));
@@ -101,7 +139,10 @@ public class NucleoTestes
         await nucleo.Enviador.Terminar();
         // O app aberto de novo retoma a sessão guardada.
         using var depois = portal.Nucleo(captura);
+        await depois.Iniciar();
 
+        Assert.True(depois.Conta.Conectada);
+        Assert.Equal(4, depois.Projetos.Opcoes.Count);
         Assert.Equal(gravacao.Id, Assert.Single(depois.Gravador.Gravacoes).Id);
         Assert.NotEmpty(depois.Gravador.Abrir(gravacao));
     }
