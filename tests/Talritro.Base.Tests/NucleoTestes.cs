@@ -115,6 +115,7 @@ public class NucleoTestes
         nucleo.Gravador.Descartar();
         Assert.Empty(Directory.GetFiles(nucleo.Guarda.Pasta));
         var gravacao = Gravar(nucleo, captura);
+        await nucleo.Enviador.Terminar();
         nucleo.Gravador.Apagar(gravacao.Id);
 
         Assert.Empty(nucleo.Gravador.Gravacoes);
