@@ -36,7 +36,7 @@ internal sealed class CapturaDoWindows : ICaptura
     public int Preparar()
     {
         Parar();
-        Falha = null!;
+        Falha = Aviso = null!;
         microfone = LigarMicrofone(out var negado);
         computador = Fonte.Ligar(DataFlow.Render, loopback: true, out _);
         if (microfone is null && computador is null)
