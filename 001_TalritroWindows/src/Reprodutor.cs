@@ -12,6 +12,8 @@ namespace Talritro.Windows;
 /// <summary>O tocador das gravações, com o canal escolhido.</summary>
 internal sealed class Reprodutor
 {
+    const string NaoTocou = "Não foi possível tocar esta gravação.";
+
     readonly MediaPlayer tocador = new();
     readonly string arquivo = Path.Combine(Path.GetTempPath(), "Talritro", "ouvindo.m4a");
     Canal canal;
@@ -22,7 +24,7 @@ internal sealed class Reprodutor
         tocador.MediaFailed += (_, _) =>
         {
             Parar();
-            Falha = "Não foi possível tocar esta gravação.";
+            Falha = NaoTocou;
             AoMudar?.Invoke();
         };
     }
@@ -56,7 +58,7 @@ internal sealed class Reprodutor
         }
         catch (Exception ex) when (ex is FalhaDeGravacao or IOException or UnauthorizedAccessException)
         {
-            Falha = ex is FalhaDeGravacao ? ex.Message : "Não foi possível tocar esta gravação.";
+            Falha = ex is FalhaDeGravacao ? ex.Message : NaoTocou;
             return;
         }
         tocador.Open(new Uri(arquivo));

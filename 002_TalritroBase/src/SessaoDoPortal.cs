@@ -14,6 +14,8 @@ namespace Talritro.Base;
 /// <summary>A sessão que o Portal devolve na entrada e na renovação.</summary>
 public sealed class SessaoDoPortal(string acesso, string renovacao, string nome, int prazo, ConfiguracaoDoTalritro? talritro)
 {
+    private const string Ilegivel = "A resposta do Portal veio ilegível.";
+
     /// <summary>A chave de acesso, um JWT.</summary>
     public string Acesso { get; } = acesso;
     public string Renovacao { get; } = renovacao;
@@ -35,7 +37,7 @@ public sealed class SessaoDoPortal(string acesso, string renovacao, string nome,
             || Texto(raiz, "nome") is not { } nome
             || !raiz.TryGetProperty("prazo", out var prazo) || prazo.ValueKind != JsonValueKind.Number
             || !prazo.TryGetInt32(out var segundos))
-            throw new FalhaDeConta.Portal("A resposta do Portal veio ilegível.");
+            throw new FalhaDeConta.Portal(Ilegivel);
         // Usuario throws the same failure when the key is not a JWT with a "sub".
         Usuario(acesso);
         var talritro = raiz.TryGetProperty("talritro", out var configuracao) && configuracao.ValueKind == JsonValueKind.Object
@@ -71,7 +73,7 @@ public sealed class SessaoDoPortal(string acesso, string renovacao, string nome,
         }
         catch (FormatException) { }
         catch (JsonException) { }
-        throw new FalhaDeConta.Portal("A resposta do Portal veio ilegível.");
+        throw new FalhaDeConta.Portal(Ilegivel);
     }
 
     private static string? Campo(string corpo, string nome)
