@@ -4,7 +4,7 @@
  * 4-byte big-endian length, then the nonce, the ciphertext and a 16-byte tag. Selar writes the
  * header and one block, and SelarBloco builds a block without a header. Abrir and AbrirBlocos
  * check the header, then decrypt the blocks in order, each with the associated data the caller
- * gives.
+ * gives, and refuse a file cut short or with a damaged length.
  */
 using System.Buffers.Binary;
 using System.Security.Cryptography;
@@ -100,14 +100,14 @@ public sealed class Cofre
         var aberto = new List<byte>();
         var bloco = 0;
 
-        while (arquivo.Length - corpo >= 4)
+        while (corpo < arquivo.Length)
         {
-            var tamanho = (int)BinaryPrimitives.ReadUInt32BigEndian(arquivo.AsSpan(corpo));
+            var tamanho = arquivo.Length - corpo < 4 ? 0 : (int)BinaryPrimitives.ReadUInt32BigEndian(arquivo.AsSpan(corpo));
             var inicio = corpo + 4;
-            // The loop stops when fewer than four bytes remain, when a length is below 28 (nonce
-            // plus tag), or when a length runs past the end; the blocks opened so far are
-            // returned.
-            if (tamanho < 28 || arquivo.Length - inicio < tamanho) break;
+            // Fewer than four bytes left, a length below 28 (nonce plus tag) or a length that runs
+            // past the end mean the file was cut short or damaged, so nothing is returned.
+            if (tamanho < 28 || arquivo.Length - inicio < tamanho)
+                throw new FalhaDeGravacao("Esta gravação está incompleta ou danificada.");
 
             var da = arquivo.AsSpan(inicio, tamanho).ToArray();
             var texto = new byte[tamanho - 28];

@@ -261,16 +261,19 @@ public sealed class Gravador
             dados = LerEmCurso(parado, c);
         }
         captura.Parar();
-        esc.Fechar();
+        // A close that fails (say, on what a failed write left behind) still lets the end time
+        // be saved, the list reload and the notices fire.
+        var fechou = true;
+        try { esc.Fechar(); } catch (Exception) { fechou = false; }
         if (dados is not null)
         {
             dados.Fim = relogio();
             try
             {
                 guarda.Salvar(dados, c);
-                // A successful save clears every alert, including a microphone warning from the
-                // recording.
-                Alerta = null;
+                // A successful save clears the recording's alerts, such as a microphone warning,
+                // unless the audio failed to close.
+                Alerta = fechou ? null : "Não foi possível guardar a gravação.";
             }
             catch (Exception)
             {
@@ -326,11 +329,13 @@ public sealed class Gravador
         if (!Gravando)
             return;
         // The recording stops when the capture reports a failure or the writer reports Escreveu
-        // false. The capture's text is preferred over the generic one.
+        // false. The capture's text is preferred over the generic one, and it is set after Parar,
+        // whose successful save clears the recording's alerts.
         if (captura.Falha is not null || escrita is { Escreveu: false })
         {
-            Alerta = captura.Falha ?? "Não foi possível guardar a gravação.";
+            var falha = captura.Falha ?? "Não foi possível guardar a gravação.";
             Parar();
+            Alerta = falha;
             return;
         }
         ConferirMicrofone();

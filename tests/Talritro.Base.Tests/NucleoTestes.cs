@@ -146,6 +146,10 @@ public class NucleoTestes
         Assert.Equal(4, depois.Projetos.Opcoes.Count);
         Assert.Equal(gravacao.Id, Assert.Single(depois.Gravador.Gravacoes).Id);
         Assert.NotEmpty(depois.Gravador.Abrir(gravacao));
+        // Um áudio cortado no meio de um bloco não abre pela metade.
+        var audio = Path.Combine(depois.Guarda.Pasta, gravacao.Id + ".audio");
+        File.WriteAllBytes(audio, File.ReadAllBytes(audio)[..^10]);
+        Assert.Throws<FalhaDeGravacao>(() => depois.Gravador.Abrir(gravacao));
     }
 
     [Fact]
