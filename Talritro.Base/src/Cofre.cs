@@ -109,14 +109,14 @@ public sealed class Cofre
             if (tamanho < 28 || arquivo.Length - inicio < tamanho)
                 throw new FalhaDeGravacao("Esta gravação está incompleta ou danificada.");
 
-            var da = arquivo.AsSpan(inicio, tamanho).ToArray();
+            var selado = arquivo.AsSpan(inicio, tamanho).ToArray();
             var texto = new byte[tamanho - 28];
             using var aes = new AesGcm(chave, 16);
             try
             {
                 // The nonce is the first 12 bytes, the tag the last 16, and the ciphertext lies
                 // between them; contexto receives the zero-based block index.
-                aes.Decrypt(da.AsSpan(0, 12), da.AsSpan(12, texto.Length), da.AsSpan(tamanho - 16, 16),
+                aes.Decrypt(selado.AsSpan(0, 12), selado.AsSpan(12, texto.Length), selado.AsSpan(tamanho - 16, 16),
                     texto, contexto(bloco));
             }
             catch (AuthenticationTagMismatchException)

@@ -170,13 +170,13 @@ public sealed class Conta : IDisposable
     /// </summary>
     public async Task<T> ComAcesso<T>(Func<string, Task<T>> chamada, CancellationToken cancelamento = default)
     {
-        string id;
+        string chave;
         try
         {
             // When the account is not connected, AcessoValido throws SessaoInvalida, and the when
             // filter below lets it pass.
-            id = await AcessoValido(cancelamento).ConfigureAwait(false);
-            return await chamada(id).ConfigureAwait(false);
+            chave = await AcessoValido(cancelamento).ConfigureAwait(false);
+            return await chamada(chave).ConfigureAwait(false);
         }
         catch (FalhaDeConta.SessaoInvalida) when (Conectada)
         {
@@ -184,8 +184,8 @@ public sealed class Conta : IDisposable
             lock (trava) acesso = null;
             // The call is retried only once: a second SessaoInvalida from the retry reaches the
             // caller.
-            id = await Renovar(cancelamento).ConfigureAwait(false);
-            return await chamada(id).ConfigureAwait(false);
+            chave = await Renovar(cancelamento).ConfigureAwait(false);
+            return await chamada(chave).ConfigureAwait(false);
         }
     }
 

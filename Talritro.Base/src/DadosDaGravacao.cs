@@ -120,9 +120,9 @@ public sealed class Gravacao(DadosDaGravacao dados, int tamanho)
         if (Envio != SituacaoDoEnvio.Enviada) return null;
         // Trailing slashes are trimmed so the path is joined with a single slash. The D format
         // writes the id as 36 hyphenated characters.
-        var id = portal.AbsoluteUri.TrimEnd('/');
-        var gravacao = Dados.Envio?.IdNoPortal ?? Dados.Id;
-        return new Uri($"{id}/gravacoes/{gravacao:D}");
+        var endereco = portal.AbsoluteUri.TrimEnd('/');
+        var id = Dados.Envio?.IdNoPortal ?? Dados.Id;
+        return new Uri($"{endereco}/gravacoes/{id:D}");
     }
 
     /// <summary>O tamanho em bytes como texto legível.</summary>

@@ -11,7 +11,7 @@ namespace Talritro.Base;
 
 /// <summary>
 /// Manda as gravações do PC para o Portal, uma por vez. Toda gravação começa como
-/// <c>pendente</c>. Esta classe pega a mais antiiga das que ainda falta enviar,
+/// <c>pendente</c>. Esta classe pega a mais antiga das que ainda falta enviar,
 /// manda, e marca o resultado.
 ///
 /// Ele nunca larga uma gravação pela metade. Ou ela foi aceita (<c>enviada</c>), ou
@@ -283,11 +283,11 @@ public sealed class Enviador : IDisposable {
                     if(gravacao is null) {
                         break;
                     }
-                    var aguardar = await Enviar(gravacao).ConfigureAwait(false);
+                    var seguir = await Enviar(gravacao).ConfigureAwait(false);
                     // False means a pause ended while disconnected, or a state could not be
                     // written or started; the pass stops and the do-while decides whether to go
                     // again.
-                    if(!aguardar) {
+                    if(!seguir) {
                         break;
                     }
                 }
@@ -318,16 +318,16 @@ public sealed class Enviador : IDisposable {
     /// with equal Inicio the first in Gravacoes order wins, because the comparison is strict.
     /// </summary>
     private Gravacao? Proxima() {
-        Gravacao? mais_antiiga = null;
+        Gravacao? maisAntiga = null;
         foreach(var candidata in gravador.Gravacoes) {
             if(candidata.Envio != SituacaoDoEnvio.Aguardando || candidata.DeOutroPortal(conta.Portal)) {
                 continue;
             }
-            if(mais_antiiga is null || candidata.Dados.Inicio < mais_antiiga.Dados.Inicio) {
-                mais_antiiga = candidata;
+            if(maisAntiga is null || candidata.Dados.Inicio < maisAntiga.Dados.Inicio) {
+                maisAntiga = candidata;
             }
         }
-        return mais_antiiga;
+        return maisAntiga;
     }
 
     /// <summary>

@@ -285,12 +285,12 @@ public sealed class EscutaLocal : IEscutaDeRetorno
 	{
 		// For example, 'GET /retorno?state=s&code=c HTTP/1.1' gives three parts; the target is
 		// joined to the loopback origin so its path and query can be read.
-		String[] morfeus = linha.Split(' ');
+		String[] partes = linha.Split(' ');
 
-		Uri? endereco = morfeus.Length == 3
-			&& morfeus[0] == "GET"
-			&& morfeus[1].StartsWith('/')
-			&& Uri.TryCreate("http://127.0.0.1" + morfeus[1], UriKind.Absolute, out Uri? caminho)
+		Uri? endereco = partes.Length == 3
+			&& partes[0] == "GET"
+			&& partes[1].StartsWith('/')
+			&& Uri.TryCreate("http://127.0.0.1" + partes[1], UriKind.Absolute, out Uri? caminho)
 				? caminho
 				: null;
 

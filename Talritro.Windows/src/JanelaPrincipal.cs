@@ -84,7 +84,7 @@ internal sealed partial class JanelaPrincipal : Window
         // Setting IsChecked raises Checked, which already reaches MostrarSecao. The explicit call
         // covers a button that was already checked, where no event fires, so MostrarSecao may run
         // twice here.
-        secoes[secao].Item1.IsChecked = true;
+        secoes[secao].Item.IsChecked = true;
         MostrarSecao(secao);
     }
 
@@ -118,11 +118,11 @@ internal sealed partial class JanelaPrincipal : Window
         var estado = controlador.Estado();
         // When the situation is Conectada the sectioned view shows and the sign-in screen hides; any
         // other situation shows the sign-in screen and drops any open confirmation.
-        var naEntrada = estado.Situacao == SituacaoDaTela.Conectada;
+        var conectada = estado.Situacao == SituacaoDaTela.Conectada;
 
-        Entrada.Visibility = Visivel(!naEntrada);
-        Janela.Visibility = Visivel(naEntrada);
-        if (!naEntrada) Confirmacao.Visibility = Visibility.Collapsed;
+        Entrada.Visibility = Visivel(!conectada);
+        Janela.Visibility = Visivel(conectada);
+        if (!conectada) Confirmacao.Visibility = Visibility.Collapsed;
 
         var (titulo, texto, acao) = TextosDaJanela.Entrada(estado.Situacao);
         EntradaTitulo.Text = titulo;
@@ -180,7 +180,7 @@ internal sealed partial class JanelaPrincipal : Window
         // The alert under the record card appears only in the sectioned view. Its settings button
         // appears only when the failure text equals the microphone-permission message exactly, so
         // rewording that message elsewhere hides the button.
-        var avisoDoGravar = naEntrada && estado.Falha != null;
+        var avisoDoGravar = conectada && estado.Falha != null;
         Alerta.Visibility = Visivel(avisoDoGravar);
         AlertaTexto.Text = avisoDoGravar ? estado.Falha! : string.Empty;
         AlertaConfiguracoes.Visibility = Visivel(avisoDoGravar && estado.Falha == "Falta a permissão do microfone.");
@@ -196,7 +196,7 @@ internal sealed partial class JanelaPrincipal : Window
         ProjetoDoCartao.Visibility = Visivel(nucleo.Gravador.Gravando);
         ProjetoDoCartao.Content = Projetos.Nome(nucleo.Gravador.ProjetoAtual);
         ProjetoPadrao.Content = Projetos.Nome(projetos.Padrao);
-        ProjetoPadraoDescricao.Text = Projetos.Explicacao(naEntrada);
+        ProjetoPadraoDescricao.Text = Projetos.Explicacao(conectada);
         AvisoDosProjetos.Visibility = Visivel(projetos.AvisoDaLista != null);
         AvisoDosProjetosTexto.Text = projetos.AvisoDaLista ?? string.Empty;
 
@@ -205,7 +205,7 @@ internal sealed partial class JanelaPrincipal : Window
         // update, Obrigatoria is taken as false for the explanation.
         var novaVersao = atualizacao?.Estado == EstadoDaAtualizacao.Pronta ? nucleo.Atualizacao!.VersaoPronta : null;
         var gravando = nucleo.Gravador.Gravando;
-        VersaoNova.Visibility = Visivel(novaVersao != null && naEntrada);
+        VersaoNova.Visibility = Visivel(novaVersao != null && conectada);
         VersaoNovaTitulo.Text = novaVersao == null ? string.Empty : TextosDaAtualizacao.Pronta(novaVersao);
         VersaoNovaTexto.Text = TextosDaAtualizacao.Explicacao(gravando, nucleo.Atualizacao?.Obrigatoria ?? false);
         // The install button hides while recording, but the banner stays, so the text can explain
@@ -232,18 +232,18 @@ internal sealed partial class JanelaPrincipal : Window
     {
         // Starts from an empty panel each time, so repeated calls never duplicate rows.
         ListaDeNotificacoes.Children.Clear();
-        var valem = controlador.Vigia.Automatico;
+        var automatico = controlador.Vigia.Automatico;
         foreach (var tipo in Notificacoes.Tipos)
         {
             // Both the required flag and the current on/off value depend on whether automatic
             // recording is on, so a type can be required only while it is on.
-            var obrigatorio = Notificacoes.Obrigatorio(tipo, valem);
+            var obrigatorio = Notificacoes.Obrigatorio(tipo, automatico);
             var descricao = Notificacoes.Descricao(tipo) + (obrigatorio
                 ? " Sempre ligado enquanto a gravação automática estiver ligada: ninguém é gravado sem aviso."
                 : string.Empty);
             var caixa = new CheckBox
             {
-                IsChecked = controlador.Notificacoes.Ligado(tipo, valem),
+                IsChecked = controlador.Notificacoes.Ligado(tipo, automatico),
                 IsEnabled = !obrigatorio,
                 Margin = new Thickness(16, 0, 0, 0)
             };
@@ -390,7 +390,7 @@ internal sealed partial class JanelaPrincipal : Window
         if (secoes == null) return; // o item de início dispara uma vez antes dos painéis carregarem
         foreach (var (secao, itens) in secoes)
         {
-            if (itens.Item1 == sender) MostrarSecao(secao);
+            if (itens.Item == sender) MostrarSecao(secao);
         }
     }
 
