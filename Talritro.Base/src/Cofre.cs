@@ -24,7 +24,7 @@ public sealed class Cofre
 
     public Cofre(byte[] chave)
     {
-        if (chave.Length != 32) throw new FalhaDeGravacao("A chave das gravações não confere.");
+        if (chave.Length != Chaveiro.Tamanho) throw new FalhaDeGravacao("A chave das gravações não confere.");
 
         // The key is copied, so later changes to the caller's array do not change it.
         this.chave = chave.AsSpan().ToArray();

@@ -413,7 +413,7 @@ public sealed class EscutaLocal : IEscutaDeRetorno
 			+ "Content-Type: text/html; charset=utf-8\r\n"
 			+ "Content-Length: " + Encoding.UTF8.GetByteCount(corpo).ToString(CultureInfo.InvariantCulture) + "\r\n"
 			+ "Cache-Control: no-store\r\n"
-			+ "Content-Security-Policy: default-src 'none'; style-src 'unsafe-inline'\r\n"
+			+ "Content-Security-Policy: " + PaginaDeRetorno.Politica + "\r\n"
 			+ "Connection: close\r\n"
 			+ "\r\n"
 			+ corpo;

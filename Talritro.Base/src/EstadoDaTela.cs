@@ -76,16 +76,16 @@ public sealed class EstadoDaTela
             // The other-Portal warning comes before the no-longer-on-Portal one, so a row never
             // shows both.
             var aviso = doOutro
-                ? "Gravada para outro Portal. Fica neste computador e não é enviada."
+                ? TextosDaJanela.DeOutroPortal
                 : gravacao.Envio == SituacaoDoEnvio.ForaDoPortal
-                    ? "O Portal não tem mais esta gravação. Ela continua neste computador."
+                    ? TextosDaJanela.ForaDoPortal
                     : null;
             itens.Add(new GravacaoNaTela(
                 id: gravacao.Id,
                 titulo: Gravacao.Titulo(gravacao.Dados.Inicio),
                 descricao: TextosDaJanela.DescricaoDaGravacao(gravacao),
                 situacao: doOutro
-                    ? "Outro Portal"
+                    ? TextosDaJanela.OutroPortal
                     : TextoDaSituacao(gravacao.Envio),
                 motivo: motivo,
                 observacao: aviso,
@@ -114,12 +114,12 @@ public sealed class EstadoDaTela
         }
         else if (emCurso)
         {
-            texto = "Enviando";
+            texto = TextosDaJanela.Enviando;
             tom = TomDaSituacao.Enviando;
         }
         else
         {
-            texto = "Pronto";
+            texto = TextosDaJanela.Pronto;
             tom = TomDaSituacao.Pronto;
         }
         // The recorder's alert appears only while the account is connected, and even then an

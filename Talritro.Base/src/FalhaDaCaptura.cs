@@ -30,7 +30,7 @@ public static class FalhaDaCaptura
         // text.
         if (!microfoneNegado)
             return ComecarGravacao;
-        return "Falta a permissão do microfone.";
+        return TextosDaJanela.SemPermissaoDoMicrofone;
     }
 
     /// <summary>O aviso de uma gravação que começou sem uma das fontes.</summary>
@@ -41,7 +41,7 @@ public static class FalhaDaCaptura
         {
             if (!microfoneNegado)
                 return null;
-            return "Falta a permissão do microfone.";
+            return TextosDaJanela.SemPermissaoDoMicrofone;
         }
         // A missing microphone is checked first, so when both are missing, only the microphone
         // text is returned.

@@ -98,7 +98,7 @@ public sealed class Gravador
         get
         {
             if (!Gravando || atual is null)
-                return "Pronto";
+                return TextosDaJanela.Pronto;
             // Defaults to now, giving 00:00 if the start cannot be found in the list or read from
             // the guard.
             var horaInicial = relogio();
@@ -134,7 +134,7 @@ public sealed class Gravador
     }
 
     /// <summary>O nome da ação principal, para o botão da janela.</summary>
-    public string Acao => Gravando ? "Parar" : "Iniciar gravação";
+    public string Acao => Gravando ? TextosDaJanela.Parar : TextosDaJanela.Iniciar;
 
     /// <summary>Quantas gravações ainda faltam enviar, para a janela avisar.</summary>
     public int AguardandoEnvio
@@ -352,8 +352,8 @@ public sealed class Gravador
         // The microphone alert is removed only when it is the exact text set here, so any other
         // alert stays until it is cleared.
         if (!disponivel && Alerta is null)
-            Alerta = "Gravando sem microfone. A sua voz entra assim que um microfone for conectado.";
-        else if (disponivel && Alerta == "Gravando sem microfone. A sua voz entra assim que um microfone for conectado.")
+            Alerta = TextosDaJanela.GravandoSemMicrofone;
+        else if (disponivel && Alerta == TextosDaJanela.GravandoSemMicrofone)
             Alerta = null;
     }
 

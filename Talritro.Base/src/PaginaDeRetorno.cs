@@ -23,7 +23,7 @@ public static class PaginaDeRetorno
             "<meta charset=\"utf-8\">",
             "<meta name=\"viewport\" content=\"width=device-width, initial-scale=1\">",
             "<meta name=\"color-scheme\" content=\"light dark\">",
-            "<title>Talritro Gantt</title>",
+            $"<title>{TextosDaJanela.Produto}</title>",
             "<style>",
             Estilo(),
             "</style>",
@@ -80,17 +80,17 @@ public static class PaginaDeRetorno
         var estrelas = new StringBuilder();
         foreach (var angulo in Orbita.Angulos)
         {
-            raios.Append('M').Append(Xy(Orbita.Ponto(angulo, 3.66)))
-                .Append('L').Append(Xy(Orbita.Ponto(angulo, 6.76)));
-            estrelas.Append(Circulo(Orbita.Ponto(angulo, 9.6), 2.05, "marca"));
+            raios.Append('M').Append(Xy(Orbita.Ponto(angulo, Orbita.HasteDe)))
+                .Append('L').Append(Xy(Orbita.Ponto(angulo, Orbita.HasteAte)));
+            estrelas.Append(Circulo(Orbita.Ponto(angulo, Orbita.Raio), Orbita.Satelite, "marca"));
         }
-        var orbita = Numero(9.6);
-        var caminho = $"M{Xy(Orbita.Ponto(348, 9.6))}" +
-            $"A{orbita} {orbita} 0 1 1 {Xy(Orbita.Ponto(312, 9.6))}";
-        return $"<svg viewBox=\"0 0 {Numero(32)} {Numero(32)}\" aria-hidden=\"true\">" +
-            $"<path d=\"{caminho}{raios}\" fill=\"none\" stroke=\"var(--marca)\" stroke-width=\"{Numero(1.75)}\" stroke-linecap=\"round\"/>" +
+        var orbita = Numero(Orbita.Raio);
+        var caminho = $"M{Xy(Orbita.Ponto(Orbita.ArcoDe, Orbita.Raio))}" +
+            $"A{orbita} {orbita} 0 1 1 {Xy(Orbita.Ponto(Orbita.ArcoAte, Orbita.Raio))}";
+        return $"<svg viewBox=\"0 0 {Numero(Orbita.Quadro)} {Numero(Orbita.Quadro)}\" aria-hidden=\"true\">" +
+            $"<path d=\"{caminho}{raios}\" fill=\"none\" stroke=\"var(--marca)\" stroke-width=\"{Numero(Orbita.Traco)}\" stroke-linecap=\"round\"/>" +
             $"{estrelas}" +
-            Circulo(Orbita.Ponto(0, 0), 2.7, "acento") +
+            Circulo(Orbita.Ponto(0, 0), Orbita.No, "acento") +
             "</svg>";
     }
 

@@ -25,7 +25,7 @@ public static class PainelDaBandeja
         // and alert arguments are ignored there.
         if (estado.Situacao != SituacaoDaTela.Conectada)
         {
-            itens.Add(new ItemDoPainel(TipoDoItemDoPainel.Situacao, "Entre para gravar", Tom: TomDaSituacao.Parado));
+            itens.Add(new ItemDoPainel(TipoDoItemDoPainel.Situacao, TextosDaJanela.SemSessao, Tom: TomDaSituacao.Parado));
             // The failure text appears only in the Desconectada situation and only when Falha is set;
             // other unconnected situations hide it.
             if (estado.Situacao == SituacaoDaTela.Desconectada && estado.Falha is not null)
@@ -34,7 +34,7 @@ public static class PainelDaBandeja
             }
             itens.Add(new ItemDoPainel(TipoDoItemDoPainel.Divisor));
             itens.Add(new ItemDoPainel(TipoDoItemDoPainel.Linha, conta, Acao: AcaoDoPainel.EntrarOuCancelar));
-            itens.Add(new ItemDoPainel(TipoDoItemDoPainel.LinhaSecundaria, "Fechar o app", Acao: AcaoDoPainel.FecharOApp));
+            itens.Add(new ItemDoPainel(TipoDoItemDoPainel.LinhaSecundaria, TextosDaJanela.FecharOApp, Acao: AcaoDoPainel.FecharOApp));
             return itens;
         }
 
@@ -45,9 +45,8 @@ public static class PainelDaBandeja
         {
             itens.Add(new ItemDoPainel(TipoDoItemDoPainel.Subtitulo, TextosDaAtualizacao.Pronta(versaoPronta)));
             itens.Add(esperandoGravacao
-                ? new ItemDoPainel(TipoDoItemDoPainel.Subtitulo,
-                    "A atualização instala quando a gravação terminar. O Talritro Gantt fecha e abre de novo sozinho.")
-                : new ItemDoPainel(TipoDoItemDoPainel.Botao, "Reiniciar para atualizar", Acao: AcaoDoPainel.Instalar));
+                ? new ItemDoPainel(TipoDoItemDoPainel.Subtitulo, TextosDaAtualizacao.EsperandoGravacao)
+                : new ItemDoPainel(TipoDoItemDoPainel.Botao, TextosDaAtualizacao.Reiniciar, Acao: AcaoDoPainel.Instalar));
         }
         if (envioParado is not null)
         {
@@ -58,7 +57,7 @@ public static class PainelDaBandeja
             itens.Add(new ItemDoPainel(TipoDoItemDoPainel.Subtitulo, TextosDaJanela.ReuniaoDetectadaNo(reuniao)));
             // ParDeBotoes carries the second button's label in Valor and its action in
             // AcaoSecundaria.
-            itens.Add(new ItemDoPainel(TipoDoItemDoPainel.ParDeBotoes, "Gravar reunião", Valor: "Agora não",
+            itens.Add(new ItemDoPainel(TipoDoItemDoPainel.ParDeBotoes, TextosDaJanela.GravarReuniao, Valor: TextosDaJanela.AgoraNao,
                 Acao: AcaoDoPainel.GravarReuniao, AcaoSecundaria: AcaoDoPainel.AgoraNao));
         }
         // The main toggle is always present in the connected path; its label comes from
@@ -66,16 +65,16 @@ public static class PainelDaBandeja
         itens.Add(new ItemDoPainel(TipoDoItemDoPainel.Botao, estado.Acao, Acao: AcaoDoPainel.Alternar));
         if (gravando)
         {
-            itens.Add(new ItemDoPainel(TipoDoItemDoPainel.BotaoSecundario, "Parar e descartar", Acao: AcaoDoPainel.Descartar));
+            itens.Add(new ItemDoPainel(TipoDoItemDoPainel.BotaoSecundario, TextosDaJanela.PararEDescartar, Acao: AcaoDoPainel.Descartar));
         }
         if (alerta is not null)
         {
             itens.Add(new ItemDoPainel(TipoDoItemDoPainel.Aviso, alerta));
             // Only an exact match on this text adds the settings button, so an alert with any
             // other wording gets no button.
-            if (alerta == "Falta a permissão do microfone.")
+            if (alerta == TextosDaJanela.SemPermissaoDoMicrofone)
             {
-                itens.Add(new ItemDoPainel(TipoDoItemDoPainel.BotaoSecundario, "Abrir Configurações",
+                itens.Add(new ItemDoPainel(TipoDoItemDoPainel.BotaoSecundario, TextosDaJanela.AbrirConfiguracoes,
                     Acao: AcaoDoPainel.AbrirConfiguracoes));
             }
         }
@@ -83,10 +82,10 @@ public static class PainelDaBandeja
         itens.Add(new ItemDoPainel(TipoDoItemDoPainel.Divisor));
         itens.Add(new ItemDoPainel(TipoDoItemDoPainel.Linha, conta, subconta, Acao: AcaoDoPainel.AbrirConta));
         // Valor carries the pending-upload text built from aguardandoEnvio.
-        itens.Add(new ItemDoPainel(TipoDoItemDoPainel.Linha, "Gravações", Valor: TextosDaJanela.Aguardando(aguardandoEnvio),
+        itens.Add(new ItemDoPainel(TipoDoItemDoPainel.Linha, TextosDaJanela.Gravacoes, Valor: TextosDaJanela.Aguardando(aguardandoEnvio),
             Acao: AcaoDoPainel.AbrirGravacoes));
-        itens.Add(new ItemDoPainel(TipoDoItemDoPainel.Linha, "Preferências", Acao: AcaoDoPainel.AbrirPreferencias));
-        itens.Add(new ItemDoPainel(TipoDoItemDoPainel.LinhaSecundaria, "Fechar o app", Acao: AcaoDoPainel.FecharOApp));
+        itens.Add(new ItemDoPainel(TipoDoItemDoPainel.Linha, TextosDaJanela.Preferencias, Acao: AcaoDoPainel.AbrirPreferencias));
+        itens.Add(new ItemDoPainel(TipoDoItemDoPainel.LinhaSecundaria, TextosDaJanela.FecharOApp, Acao: AcaoDoPainel.FecharOApp));
         return itens;
     }
 }

@@ -148,9 +148,9 @@ internal sealed partial class JanelaPrincipal : Window
         // joined with newlines.
         var dpi = VisualTreeHelper.GetDpi(this);
         var pontos = dpi.PixelsPerDip;
-        // O texto do rodapé quebra em 132 de largura, medido com a letra do próprio rodapé.
+        // O texto do rodapé quebra na largura do rodapé, medido com a letra do próprio rodapé.
         RodapeDescricao.Text = string.Join('\n', TextosDaJanela.QuebrarComoNoMac(
-            cartaoTexto ?? string.Empty, 132,
+            cartaoTexto ?? string.Empty, TextosDaJanela.LarguraDoRodape,
             linha => new FormattedText(linha, System.Globalization.CultureInfo.CurrentUICulture,
                     FlowDirection.LeftToRight, letra, RodapeDescricao.FontSize, Brushes.Black,
                     pontos).Width));
@@ -178,12 +178,11 @@ internal sealed partial class JanelaPrincipal : Window
         ExplicacaoNaGravacao.Text = explicacao;
 
         // The alert under the record card appears only in the sectioned view. Its settings button
-        // appears only when the failure text equals the microphone-permission message exactly, so
-        // rewording that message elsewhere hides the button.
+        // appears only when the failure text is the microphone-permission message itself.
         var avisoDoGravar = conectada && estado.Falha != null;
         Alerta.Visibility = Visivel(avisoDoGravar);
         AlertaTexto.Text = avisoDoGravar ? estado.Falha! : string.Empty;
-        AlertaConfiguracoes.Visibility = Visivel(avisoDoGravar && estado.Falha == "Falta a permissão do microfone.");
+        AlertaConfiguracoes.Visibility = Visivel(avisoDoGravar && estado.Falha == TextosDaJanela.SemPermissaoDoMicrofone);
 
         ListaDeGravacoes.ItemsSource = estado.Lista;
         NenhumaGravacao.Visibility = Visivel(estado.Lista.Count == 0);
@@ -239,7 +238,7 @@ internal sealed partial class JanelaPrincipal : Window
             // recording is on, so a type can be required only while it is on.
             var obrigatorio = Notificacoes.Obrigatorio(tipo, automatico);
             var descricao = Notificacoes.Descricao(tipo) + (obrigatorio
-                ? " Sempre ligado enquanto a gravação automática estiver ligada: ninguém é gravado sem aviso."
+                ? " " + Notificacoes.MotivoDoObrigatorio
                 : string.Empty);
             var caixa = new CheckBox
             {
@@ -437,10 +436,10 @@ internal sealed partial class JanelaPrincipal : Window
         // in any other state the button acts like the sign-in button.
         if (controlador.Nucleo.Conta.Estado == EstadoDaConta.Conectada)
         {
-            Confirmar("Sair do Agents Hub?",
-                "As suas gravações neste computador ficam trancadas até você entrar de novo, e as que aguardam envio vão ao Portal quando você voltar. Apagar não tem como desfazer; o que já está no Portal continua lá.",
-                ("Sair", true, () => controlador.Sair(false)),
-                ("Sair e apagar as gravações deste computador", false, () => controlador.Sair(true)));
+            Confirmar(TextosDaJanela.ConfirmarSairTitulo,
+                TextosDaJanela.ConfirmarSairMensagem,
+                (TextosDaJanela.ConfirmarSairBotao, true, () => controlador.Sair(false)),
+                (TextosDaJanela.ConfirmarSairApagando, false, () => controlador.Sair(true)));
             return;
         }
         controlador.EntrarOuCancelar();
@@ -452,9 +451,9 @@ internal sealed partial class JanelaPrincipal : Window
         {
             // Deleting goes through the overlay; the row's Id is captured now, so the action
             // deletes this row even if the list is repainted before the button is pressed.
-            Confirmar("Apagar esta gravação deste computador?",
+            Confirmar(TextosDaJanela.ConfirmarApagarTitulo,
                 TextosDaJanela.ConfirmarApagarMensagem(linha.Titulo),
-                ("Apagar deste computador", true, () => controlador.Apagar(linha.Id)));
+                (TextosDaJanela.Apagar, true, () => controlador.Apagar(linha.Id)));
         }
     }
 
@@ -483,7 +482,7 @@ internal sealed partial class JanelaPrincipal : Window
                 BotaoDaConfirmacao(rotulo, principal ? "BotaoInteiro" : "BotaoSecundarioInteiro", acao));
         }
         ConfirmacaoBotoes.Children.Add(BotaoDaConfirmacao(
-            "Cancelar", "BotaoSecundarioInteiro", () => { }));
+            TextosDaJanela.Cancelar, "BotaoSecundarioInteiro", () => { }));
         Confirmacao.Visibility = Visibility.Visible;
     }
 
