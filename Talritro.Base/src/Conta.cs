@@ -9,8 +9,6 @@
  */
 namespace Talritro.Base;
 
-using System.Runtime.CompilerServices;
-
 using Talritro.Base.Gerado;
 
 /// <summary>

@@ -46,7 +46,7 @@ public static class Versao
     /// Se a versão atual está abaixo da mínima; sem mínima, nunca está.
     /// </summary>
     public static bool AbaixoDaMinima(string? atual, string? minima) =>
-        !string.IsNullOrEmpty(minima) && Comparar(atual!, minima!) < 0;
+        !string.IsNullOrEmpty(minima) && Comparar(atual!, minima) < 0;
 
     /// <summary>Compara parte a parte; uma parte que falta ou não é número vale zero.</summary>
     private static int Comparar(string esquerda, string direita)

@@ -9,13 +9,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.CodeDom.Compiler;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using System.Xaml;
-using System.Xaml.Schema;
 using Talritro.Base;
 
 namespace Talritro.Windows;
@@ -146,8 +143,7 @@ internal sealed partial class JanelaPrincipal : Window
         // PixelsPerDip is passed to FormattedText so the measured widths match the scale the text
         // is drawn at; QuebrarComoNoMac receives that width function and the lines it returns are
         // joined with newlines.
-        var dpi = VisualTreeHelper.GetDpi(this);
-        var pontos = dpi.PixelsPerDip;
+        var pontos = VisualTreeHelper.GetDpi(this).PixelsPerDip;
         // O texto do rodapé quebra na largura do rodapé, medido com a letra do próprio rodapé.
         RodapeDescricao.Text = string.Join('\n', TextosDaJanela.QuebrarComoNoMac(
             cartaoTexto ?? string.Empty, TextosDaJanela.LarguraDoRodape,
@@ -202,11 +198,11 @@ internal sealed partial class JanelaPrincipal : Window
         var atualizacao = nucleo.Atualizacao;
         // A version title exists only when an update is present and its state is Pronta; with no
         // update, Obrigatoria is taken as false for the explanation.
-        var novaVersao = atualizacao?.Estado == EstadoDaAtualizacao.Pronta ? nucleo.Atualizacao!.VersaoPronta : null;
+        var novaVersao = atualizacao?.Estado == EstadoDaAtualizacao.Pronta ? atualizacao.VersaoPronta : null;
         var gravando = nucleo.Gravador.Gravando;
         VersaoNova.Visibility = Visivel(novaVersao != null && conectada);
         VersaoNovaTitulo.Text = novaVersao == null ? string.Empty : TextosDaAtualizacao.Pronta(novaVersao);
-        VersaoNovaTexto.Text = TextosDaAtualizacao.Explicacao(gravando, nucleo.Atualizacao?.Obrigatoria ?? false);
+        VersaoNovaTexto.Text = TextosDaAtualizacao.Explicacao(gravando, atualizacao?.Obrigatoria ?? false);
         // The install button hides while recording, but the banner stays, so the text can explain
         // why installing waits.
         Instalar.Visibility = Visivel(!gravando);
